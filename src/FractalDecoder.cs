@@ -301,7 +301,7 @@ namespace FractalCompression
         /// reorients it by one of eight isometries numbered 0-7. Any other value returns an
         /// all-zero block.
         /// </summary>
-        private static byte[,] transformToRangeBlock(byte[,] input, int X, int Y, int isometry)
+        internal static byte[,] transformToRangeBlock(byte[,] input, int X, int Y, int isometry)
         {
             
             byte[,] temp = new byte[_rangeSize.Height, _rangeSize.Width];
