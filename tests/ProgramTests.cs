@@ -1,0 +1,70 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FractalCompression.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void EncodeThenDecodeGivesThePictureBack()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            string picture = Path.Combine(dir, "in.bmp"), coded = Path.Combine(dir, "in.fc"), jpeg = Path.Combine(dir, "out.jpg");
+            Bitmap original = Pictures.Draw(64, 64, (x, y) =>
+                40 + 2 * x + (int)(40 * Math.Sin(y / 5.0)) + ((x - 38) * (x - 38) + (y - 26) * (y - 26) < 256 ? 80 : 0));
+            original.Save(picture, ImageFormat.Bmp);
+
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            int encoded, decoded;
+            try
+            {
+                encoded = Program.Main(new[] { "encode", picture, coded, "10", "20" });
+                decoded = Program.Main(new[] { "decode", coded, jpeg });
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Equal(0, encoded);
+            Assert.Equal(0, decoded);
+            int[] progress = Regex.Matches(output.ToString(), @"^(\d+)%\r?$", RegexOptions.Multiline)
+                .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            Assert.True(progress.Length > 10 && progress.Last() >= 97, "progress: " + string.Join(" ", progress));
+
+            using (Bitmap result = new Bitmap(jpeg))
+            {
+                Assert.Equal(original.Size, result.Size);
+                int mean = (int)Enumerable.Range(0, 64 * 64).Average(i => original.GetPixel(i % 64, i / 64).R);
+                double flatError = Pictures.MeanSquaredError(original, Pictures.Draw(64, 64, (x, y) => mean));
+                double error = Pictures.MeanSquaredError(original, result);
+                Assert.True(error < flatError / 10, "error " + error + ", flat grey " + flatError);
+            }
+        }
+
+        [Fact]
+        public void UnknownCommandPrintsUsageAndFails()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(1, Program.Main(new[] { "compress", "a.bmp", "a.fc" }));
+                Assert.Equal(1, Program.Main(new[] { "decode", "a.fc" }));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("decode <coded file> <jpeg file> [iterations] [smooth]", output.ToString());
+        }
+    }
+}
