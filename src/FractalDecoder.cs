@@ -181,8 +181,8 @@ namespace FractalCompression
                 if (x + numRangeBlocksInPictureBlockRow > numRangeBlockPerRow)
                 {
                     number = numRangeBlockPerRow % numRangeBlocksInPictureBlockRow * (numRangeBlocksInPictureBlockRow);
-                    x = numRangeBlockPerRow - numRangeBlocksInPictureBlockRow;
                     a = x + numRangeBlocksInPictureBlockRow - numRangeBlockPerRow;
+                    x = numRangeBlockPerRow - numRangeBlocksInPictureBlockRow;
                 }
                // Start of a tile row. k scales the mapping count when the last tile row overhangs
                // the bottom. Once it is set for that row it is never reset, and later tiles keep
@@ -193,8 +193,8 @@ namespace FractalCompression
                    if (y + numRangeBlocksInPictureBlockRow > numRangeBlocksPerColumn)
                    {
                        k = (double)(numRangeBlocksPerColumn % numRangeBlocksInPictureBlockRow) / (double)numRangeBlocksInPictureBlockRow;
-                       y = numRangeBlocksPerColumn - numRangeBlocksInPictureBlockRow*1;
                        b = y + numRangeBlocksInPictureBlockRow*1 - numRangeBlocksPerColumn;
+                       y = numRangeBlocksPerColumn - numRangeBlocksInPictureBlockRow*1;
                        
                    } 
                }
@@ -218,9 +218,9 @@ namespace FractalCompression
                     for (int j = 0; j < PictureBlockSize.Width; j++)
                         outPixels[i, j] = picture[offsetY + i, offsetX + j];
 
-                // The offset modulo the tile size is non-zero only for a pulled-back tile.
-                // decodePart uses it to skip the columns or rows that belong to the neighbour.
-                decodePart(mappings, offsetX % PictureBlockSize.Width, offsetY % PictureBlockSize.Height);
+                // a and b, the columns and rows of range blocks that overlap the neighbouring tile,
+                // are non-zero only for a pulled-back tile. decodePart skips them.
+                decodePart(mappings, a * _rangeSize.Width, b * _rangeSize.Height);
 
 
                 // The whole window is written back, including any overlap that was re-iterated
