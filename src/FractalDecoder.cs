@@ -58,8 +58,7 @@ namespace FractalCompression
         }
         public void SavePicture(string codedPath, string outputPath)
         {
-            // The stored iteration count is ignored here, and ten passes are always run.
-            Bitmap outputBitmap = getBitmap(codedPath, 10);
+            Bitmap outputBitmap = getBitmap(codedPath, noIterations);
 
             outputBitmap.Save(outputPath, ImageFormat.Jpeg);
         }

@@ -19,5 +19,28 @@ namespace FractalCompression.Tests
                         Assert.True(picture.GetPixel(x, y).R == 77, "pixel " + x + "," + y + " is " + picture.GetPixel(x, y).R);
             }
         }
+
+        [Fact]
+        public void IterationCountAndSeamSmoothingAreApplied()
+        {
+            // Each pass halves the starting grey 128.
+            string halving = Pictures.WriteCoded(8, 8, i => new FractalMap { Contrast = 0.5, LumShift = 0 });
+            string jpeg = System.IO.Path.GetTempFileName();
+            FractalDecoder decoder = new FractalDecoder(false);
+            decoder.NoIterations = 1;
+            decoder.SavePicture(halving, jpeg);
+            using (Bitmap once = new Bitmap(jpeg))
+                Assert.InRange(once.GetPixel(10, 10).R, 62, 66);
+            new FractalDecoder(false).SavePicture(halving, jpeg);
+            using (Bitmap tenTimes = new Bitmap(jpeg))
+                Assert.InRange(tenTimes.GetPixel(10, 10).R, 0, 2);
+
+            // Left half 60, right half 120: only the two pixels beside the seam at x 15|16 change.
+            string halves = Pictures.WriteCoded(8, 8, i => new FractalMap { Contrast = 0, LumShift = i % 8 < 4 ? 60 : 120 });
+            using (Bitmap smooth = new FractalDecoder(true).getBitmap(halves, 1))
+                for (int y = 0; y < 32; y++)
+                    for (int x = 0; x < 32; x++)
+                        Assert.Equal(x == 15 ? 70 : x == 16 ? 110 : x < 16 ? 60 : 120, smooth.GetPixel(x, y).R);
+        }
     }
 }
