@@ -19,23 +19,16 @@ namespace FractalCompression.Tests
                 40 + 2 * x + (int)(40 * Math.Sin(y / 5.0)) + ((x - 38) * (x - 38) + (y - 26) * (y - 26) < 256 ? 80 : 0));
             original.Save(picture, ImageFormat.Bmp);
 
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            int encoded, decoded;
-            try
+            int encoded = 0, decoded = 0;
+            string output = consoleOutput(() =>
             {
                 encoded = Program.Main(new[] { "encode", picture, coded, "10", "20" });
                 decoded = Program.Main(new[] { "decode", coded, jpeg });
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            });
 
             Assert.Equal(0, encoded);
             Assert.Equal(0, decoded);
-            int[] progress = Regex.Matches(output.ToString(), @"^(\d+)%\r?$", RegexOptions.Multiline)
+            int[] progress = Regex.Matches(output, @"^(\d+)%\r?$", RegexOptions.Multiline)
                 .Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).ToArray();
             Assert.True(progress.Length > 10 && progress.Last() >= 97, "progress: " + string.Join(" ", progress));
 
@@ -52,19 +45,31 @@ namespace FractalCompression.Tests
         [Fact]
         public void UnknownCommandPrintsUsageAndFails()
         {
+            int unknown = 0, tooFew = 0;
+            string output = consoleOutput(() =>
+            {
+                unknown = Program.Main(new[] { "compress", "a.bmp", "a.fc" });
+                tooFew = Program.Main(new[] { "decode", "a.fc" });
+            });
+            Assert.Equal(1, unknown);
+            Assert.Equal(1, tooFew);
+            Assert.Contains("decode <coded file> <jpeg file> [iterations] [smooth]", output);
+        }
+
+        static string consoleOutput(Action run)
+        {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                Assert.Equal(1, Program.Main(new[] { "compress", "a.bmp", "a.fc" }));
-                Assert.Equal(1, Program.Main(new[] { "decode", "a.fc" }));
+                run();
             }
             finally
             {
                 Console.SetOut(console);
             }
-            Assert.Contains("decode <coded file> <jpeg file> [iterations] [smooth]", output.ToString());
+            return output.ToString();
         }
     }
 }
