@@ -268,13 +268,9 @@ namespace FractalCompression
 
                 for (int idx = 0; idx < mappings.Count; idx++)
                 {
-                    // Range-block row: integer division of idx*4 by the usable width picks which
-                    // row of 4x4 blocks this mapping fills. With a 32-pixel window and xoff 0, idx
-                    // 9 gives 36/32 = 1, so y = 4.
-                    int y = yoff + idx*_rangeSize.Width / (outPixels.GetLength(1) - xoff) * _rangeSize.Height; //int division
-                    // Column of the range block inside the window, shifted right by xoff so that a
-                    // clipped tile fills only its right-hand part.
-                    int x = idx * _rangeSize.Width % (outPixels.GetLength(0) - xoff)+xoff;
+                    Point position = rangeBlockPosition(idx, outPixels.GetLength(1), xoff, yoff);
+                    int y = position.Y;
+                    int x = position.X;
                     
                     byte[,] convertedBlock = transformToRangeBlock(outPixels, mappings[idx].X*faktor, mappings[idx].Y* faktor, mappings[idx].Isometry);
 
@@ -293,6 +289,23 @@ namespace FractalCompression
                 temp = t;
                 iterations++;
             }
+        }
+
+        /// <summary>
+        /// Top left corner of the range block that mapping idx codes in a square window
+        /// windowWidth pixels wide, past the xoff columns and yoff rows of the neighbouring tiles.
+        /// The encoder's Util scores each mapping at the same place.
+        /// </summary>
+        internal static Point rangeBlockPosition(int idx, int windowWidth, int xoff, int yoff)
+        {
+            // Range-block row: integer division of idx*4 by the usable width picks which
+            // row of 4x4 blocks this mapping fills. With a 32-pixel window and xoff 0, idx
+            // 9 gives 36/32 = 1, so y = 4.
+            int y = yoff + idx*_rangeSize.Width / (windowWidth - xoff) * _rangeSize.Height; //int division
+            // Column of the range block inside the window, shifted right by xoff so that a
+            // clipped tile fills only its right-hand part.
+            int x = idx * _rangeSize.Width % (windowWidth - xoff)+xoff;
+            return new Point(x, y);
         }
 
         /// <summary>

@@ -86,15 +86,14 @@ namespace FractalCompression
             {
                 FractalMap map = mappings[idx];
                 // The range block that FractalDecoder.decodePart writes mapping idx to.
-                int y = _skipY + idx * _rangeSize.Width / (PictureBlockSize.Width - _skipX) * _rangeSize.Height;
-                int x = idx * _rangeSize.Width % (PictureBlockSize.Width - _skipX) + _skipX;
+                Point range = FractalDecoder.rangeBlockPosition(idx, PictureBlockSize.Width, _skipX, _skipY);
                 byte[,] domain = FractalDecoder.transformToRangeBlock(_pixels, map.X, map.Y, map.Isometry);
 
                 double sumD = 0, sumR = 0, sumDD = 0, sumDR = 0;
                 for (int i = 0; i < _rangeSize.Height; i++)
                     for (int j = 0; j < _rangeSize.Width; j++)
                     {
-                        double d = domain[i, j], r = _pixels[y + i, x + j];
+                        double d = domain[i, j], r = _pixels[range.Y + i, range.X + j];
                         sumD += d;
                         sumR += r;
                         sumDD += d * d;
@@ -122,7 +121,7 @@ namespace FractalCompression
                     for (int j = 0; j < _rangeSize.Width; j++)
                     {
                         int bright = (int)(domain[i, j] * map.Contrast) + map.LumShift;
-                        double diff = (bright >= 255 ? 255 : (bright < 0 ? 0 : bright)) - _pixels[y + i, x + j];
+                        double diff = (bright >= 255 ? 255 : (bright < 0 ? 0 : bright)) - _pixels[range.Y + i, range.X + j];
                         error += diff * diff;
                     }
                 map.Error = error / n;
