@@ -234,10 +234,9 @@ namespace FractalCompression
                 double stepSize = ((double)1.0 / generationNum) *noRanges / numRanges;
                 double tempProg = _progress;
                 _progress += stepSize;
-                // The event is raised only when the whole percentage changes. It has no null
-                // check, so a subscriber is required.
+                // The event is raised only when the whole percentage changes and has a subscriber.
                 if (Math.Floor(tempProg * 100) < Math.Floor(_progress * 100))
-                    ProgressChanged(this, null);
+                    ProgressChanged?.Invoke(this, null);
 
                 Console.WriteLine((generation+1)+". generacija Prosjek: "+pop.AverageFitness);
                 Console.WriteLine("Najbolja: " + pop.Individuals[0].Fitness);

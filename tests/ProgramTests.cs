@@ -24,6 +24,8 @@ namespace FractalCompression.Tests
             {
                 encoded = Program.Main(new[] { "encode", picture, coded, "10", "20" });
                 decoded = Program.Main(new[] { "decode", coded, jpeg });
+                // A caller that does not follow the progress encodes too.
+                new FractalEncoder(picture, Path.Combine(dir, "quiet.fc")) { GenerationNumber = 1, PopulationSize = 5 }.Encode();
             });
 
             Assert.Equal(0, encoded);
