@@ -16,7 +16,7 @@ namespace FractalCompression
         int numRangeBlocksPerColumn;
         int numRangeBlocksInPictureBlockRow;
 
-        int faktor;
+        int faktor = 1;
         Size PictureBlockSize;
         byte[,] outPixels;
         byte[,] temp;

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using Xunit;
 
 namespace FractalCompression.Tests
@@ -41,6 +42,17 @@ namespace FractalCompression.Tests
                 for (int y = 0; y < 32; y++)
                     for (int x = 0; x < 32; x++)
                         Assert.Equal(x == 15 ? 70 : x == 16 ? 110 : x < 16 ? 60 : 120, smooth.GetPixel(x, y).R);
+
+            // Decode alone, as SavePicture2 follows it: the right half halves its own domain at
+            // (24, 0) towards 0, not the left half's 200 at (0, 0).
+            string ownDomain = Pictures.WriteCoded(8, 8, i => i % 8 < 4
+                ? new FractalMap { Contrast = 0, LumShift = 200 } : new FractalMap { X = 24, Contrast = 0.5, LumShift = 0 });
+            FractalDecoder direct = new FractalDecoder(false);
+            direct.Decode(ownDomain);
+            string bmp = System.IO.Path.GetTempFileName();
+            direct.SavePicture2(bmp);
+            using (Bitmap decoded = new Bitmap(bmp))
+                Assert.Equal(new[] { 200, 0 }, new[] { decoded.GetPixel(8, 8).R, decoded.GetPixel(24, 8).R }.Select(v => (int)v));
         }
     }
 }
