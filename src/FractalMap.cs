@@ -200,10 +200,10 @@ namespace FractalCompression
 
             //kontrast se zapisuje u 10 bitova, pa je ogranicen na 1023
             int c = (int)(Contrast * 1024);
-            // Clamped to ±1023 so that the magnitude fits in 10 bits.
-            if(Math.Abs(c)>=1023) c=Math.Sign(c)*1023; 
-            // Shifting by 6 left-aligns the 10 bits in 16. A negative c keeps only its low 10
-            // two's-complement bits.
+            // Kept to 0..1023, what the 10 bits hold and the reading constructor reads back; a
+            // negative contrast becomes 0.
+            c = Math.Min(Math.Max(c, 0), 1023);
+            // Shifting by 6 left-aligns the 10 bits in 16.
             uint toContShift = (uint)(c << 6);
             ba[0] = (byte)(toContShift >> 8);
             ba[1] = (byte)toContShift;
@@ -220,13 +220,13 @@ namespace FractalCompression
         /// <param name="m"></param>
         public int CompareTo(FractalMap m)
         {
-            //vraca -1 ako imaju sve iste podatke
+            //0 when all the data are the same, else ordered by X, Y, LumShift, Isometry and Contrast
             if (m.X == X && m.Y == Y && m.LumShift == LumShift &&
                  m.Isometry == Isometry && m.Contrast == Contrast)
-                return -1;
+                return 0;
 
             else
-                return 0;
+                return (X, Y, LumShift, Isometry, Contrast).CompareTo((m.X, m.Y, m.LumShift, m.Isometry, m.Contrast));
         }
 
     }

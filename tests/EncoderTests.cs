@@ -52,10 +52,13 @@ namespace FractalCompression.Tests
         {
             FractalMap first = new FractalMap { X = 100, Y = 5, Isometry = 7, LumShift = -200, Contrast = 700 / 1024.0 };
             FractalMap second = new FractalMap { X = 3, Y = 127, Isometry = 2, LumShift = 255, Contrast = 1 / 1024.0 };
-            byte[] bytes = new byte[10];
+            // A negative contrast, which the 10 bits do not hold, is coded as the nearest they do, 0.
+            FractalMap negative = new FractalMap { Contrast = -0.25 };
+            byte[] bytes = new byte[14];
             int bytePos = 0, bitPos = 0;
             first.Compact(bytes, ref bytePos, ref bitPos);
             second.Compact(bytes, ref bytePos, ref bitPos);
+            negative.Compact(bytes, ref bytePos, ref bitPos);
 
             bytePos = 0;
             bitPos = 0;
@@ -63,7 +66,10 @@ namespace FractalCompression.Tests
             {
                 FractalMap read = new FractalMap(bytes, ref bytePos, ref bitPos);
                 Assert.Equal(expected.ToString(), read.ToString());
+                Assert.Equal(0, read.CompareTo(expected));
             }
+            Assert.Equal(0, new FractalMap(bytes, ref bytePos, ref bitPos).Contrast);
+            Assert.True(first.CompareTo(second) > 0 && second.CompareTo(first) < 0);
         }
 
         [Fact]
