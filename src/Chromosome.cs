@@ -83,7 +83,8 @@ namespace FractalCompression
         public FractalMap[] _mappings;
 
         //generator slucajnih brojeva
-        Random _R = new Random();
+        //shared by all chromosomes: instances made in the same tick would get the same seed
+        static Random _R = new Random();
 
         //maksimalne vrijednosti parametara mapiranja
         FractalMap _maxValue;
