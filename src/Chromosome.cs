@@ -116,6 +116,11 @@ namespace FractalCompression
 
             //evaluacija mapiranja
             _fitness = Util.EvaluateMappings2(_mappings);
+
+            //mappings under the threshold are counted, as mutate counts them for a child
+            for (int i = 0; i < noMappings; i++)
+                if (_mappings[i].Error < _errorTreshold)
+                    _numBlocksUnderTreshold++;
         }
 
         /// <summary>
