@@ -61,6 +61,7 @@ namespace FractalCompression
             Bitmap outputBitmap = getBitmap(codedPath, noIterations);
 
             outputBitmap.Save(outputPath, ImageFormat.Jpeg);
+            outputBitmap.Dispose();
         }
         /// <summary>
         /// Softens the seams between range blocks. At each 4-pixel border the two adjacent pixels
@@ -112,6 +113,7 @@ namespace FractalCompression
             }
 
             outputBitmap.Save(outputPath, ImageFormat.Bmp);
+            outputBitmap.Dispose();
         }
         public void SavePicture2(string outputPath)
         {
@@ -126,6 +128,7 @@ namespace FractalCompression
             }
 
             outputBitmap.Save(outputPath, ImageFormat.Bmp);
+            outputBitmap.Dispose();
         }
         public void Decode(string path )
         {
