@@ -209,7 +209,7 @@ namespace FractalCompression
                 
                 for (int i = 0; i < number; i++)
                 {
-                    mappings.Add(new FractalMap(compacted, ref indexBit, ref byteIdx));
+                    mappings.Add(new FractalMap(compacted, ref byteIdx, ref indexBit));
                 }
                 offsetX = x * _rangeSize.Width;
                 offsetY = y * _rangeSize.Height;
