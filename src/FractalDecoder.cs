@@ -146,7 +146,7 @@ namespace FractalCompression
             // Each range block takes 36 bits in the packed stream, so the byte count is
             // blocks*36/8 plus one byte for a trailing partial byte. A 100x100 grid gives
             // 10000*36/8+1 = 45001 bytes.
-            compacted = reader.ReadBytes(numRangeBlockPerRow * numRangeBlocksPerColumn * 36 / 8 + 1);
+            compacted = reader.ReadBytes(numRangeBlockPerRow * numRangeBlocksPerColumn * FractalMap.CompactLength / 8 + 1);
 
 
             int indexBit = 0;
@@ -161,7 +161,7 @@ namespace FractalCompression
             // attractor from any start image, so the seed only affects how fast they get there.
             for (int i = 0; i < picture.GetLength(0); i++)
                 for (int j = 0; j < picture.GetLength(1); j++)
-                    picture[i, j] = (byte)(128);
+                    picture[i, j] = 128;
 
 
             int x = 0, y = 0, offsetX = 0, offsetY = 0;
@@ -194,9 +194,9 @@ namespace FractalCompression
                    a = 0;
                    if (y + numRangeBlocksInPictureBlockRow > numRangeBlocksPerColumn)
                    {
-                       k = (double)(numRangeBlocksPerColumn % numRangeBlocksInPictureBlockRow) / (double)numRangeBlocksInPictureBlockRow;
-                       b = y + numRangeBlocksInPictureBlockRow*1 - numRangeBlocksPerColumn;
-                       y = numRangeBlocksPerColumn - numRangeBlocksInPictureBlockRow*1;
+                       k = (double)(numRangeBlocksPerColumn % numRangeBlocksInPictureBlockRow) / numRangeBlocksInPictureBlockRow;
+                       b = y + numRangeBlocksInPictureBlockRow - numRangeBlocksPerColumn;
+                       y = numRangeBlocksPerColumn - numRangeBlocksInPictureBlockRow;
                        
                    } 
                }
