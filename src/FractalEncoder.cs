@@ -131,14 +131,10 @@ namespace FractalCompression
 
             Chromosome bestCromo=null;
 
-            int histCounter=0;
             // Whole range blocks only; partial blocks at the right or bottom edge are left out of
             // the count. A 256x256 image with 4x4 ranges gives 64*64 = 4096.
             numRanges = (img.Width / Util._rangeSize.Width) * (img.Height / Util._rangeSize.Height);
 
-            //broj pomicnih blokova u jednom bloku slike
-            int noBlocks = (Util.PictureBlockSize.Width * Util.PictureBlockSize.Height)
-                 / (_rangeSize.Width * _rangeSize.Height);
 
 
             //velicina slike u pomicnim blokovima, i duzina vrste bloka slike u pomicnim blokovima
@@ -181,7 +177,6 @@ namespace FractalCompression
                     currentY += Util.PictureBlockSize.Height;
                 }
 
-                var noBlock = (double)Util.numberOfRangeBlock / noBlocks;
 
 
                 // Util.numberOfRangeBlock, set by GetPixelsFromBmp, decides how many mappings each
@@ -192,7 +187,6 @@ namespace FractalCompression
 
                 //upis u vektor, kompresovanih rezultata
 
-                histCounter++;
                 // Only the best chromosome of the final generation is written; mappings go out in
                 // block order with no separators.
                 bestCromo.Compact(tempBytes, ref byteCount, ref bitCount);
@@ -231,7 +225,7 @@ namespace FractalCompression
 
                 // The block's share of the total progress is split over its generations. With 16
                 // ranges out of 4096 and 30 generations, each step is 1/30*16/4096 ≈ 0.00013.
-                double stepSize = ((double)1.0 / generationNum) *noRanges / numRanges;
+                double stepSize = (1.0 / generationNum) *noRanges / numRanges;
                 double tempProg = _progress;
                 _progress += stepSize;
                 // The event is raised only when the whole percentage changes and has a subscriber.

@@ -175,7 +175,6 @@ namespace FractalCompression
         public void Compact(byte[] buffer, ref int bytePos, ref int bitPos)
         {
 
-            List<byte> bytes = new List<byte>();
             //byteArray razmjera 2
             byte[] ba = new byte[2];
 
