@@ -166,7 +166,7 @@ namespace FractalCompression
 
             int x = 0, y = 0, offsetX = 0, offsetY = 0;
             int numRangeBlocks = numRangeBlockPerRow * numRangeBlocksPerColumn;
-            int i2 = 0;
+            int decodedPictureBlocks = 0;
             double k = 1;
             int a = 0, b = 0;
             
@@ -236,8 +236,8 @@ namespace FractalCompression
                 x = (x + numRangeBlocksInPictureBlockRow) % numRangeBlockPerRow;
                 if (x == 0)
                     y += numRangeBlocksInPictureBlockRow;
-                i2++;
-                Console.WriteLine(i2);
+                decodedPictureBlocks++;
+                Console.WriteLine(decodedPictureBlocks);
 
                 if (y >= numRangeBlocksPerColumn)
                     break;
