@@ -136,7 +136,6 @@ namespace FractalCompression
             numRanges = (img.Width / Util._rangeSize.Width) * (img.Height / Util._rangeSize.Height);
 
 
-
             //velicina slike u pomicnim blokovima, i duzina vrste bloka slike u pomicnim blokovima
             writer.Write((Int16)(img.Width / Util._rangeSize.Width));
             // The header is three Int16 values, so dimensions above 32767 range blocks would
@@ -176,7 +175,6 @@ namespace FractalCompression
                     currentX = 0;
                     currentY += Util.PictureBlockSize.Height;
                 }
-
 
 
                 // Util.numberOfRangeBlock, set by GetPixelsFromBmp, decides how many mappings each
