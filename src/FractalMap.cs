@@ -219,12 +219,7 @@ namespace FractalCompression
         public int CompareTo(FractalMap m)
         {
             //0 when all the data are the same, else ordered by X, Y, LumShift, Isometry and Contrast
-            if (m.X == X && m.Y == Y && m.LumShift == LumShift &&
-                 m.Isometry == Isometry && m.Contrast == Contrast)
-                return 0;
-
-            else
-                return (X, Y, LumShift, Isometry, Contrast).CompareTo((m.X, m.Y, m.LumShift, m.Isometry, m.Contrast));
+            return (X, Y, LumShift, Isometry, Contrast).CompareTo((m.X, m.Y, m.LumShift, m.Isometry, m.Contrast));
         }
 
     }
